@@ -10,6 +10,11 @@ namespace NodePass
         private Window? _mainWindow;
         public bool shouldTerminate;
 
+        public App()
+        {
+            InitializeComponent();
+        }
+
         /// <summary>
         /// The application's main window
         /// </summary>

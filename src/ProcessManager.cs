@@ -33,11 +33,6 @@ namespace NodePass
             _arguments = arguments ?? string.Empty;
         }
 
-        /// <summary>
-        /// Private and never assigned, so the forwarding in the Exited handler does nothing; a
-        /// process that exits by itself never raises ProcessStopped.
-        /// </summary>
-        private EventHandler? ProcessExited;
         public bool Start()
         {
             // Calling Start on a running process returns true without raising ProcessStarted
@@ -69,9 +64,10 @@ namespace NodePass
                     EnableRaisingEvents = true
                 };
 
+                // Raised once per process, whether it exits by itself or is killed by Stop.
                 _process.Exited += (sender, e) =>
                 {
-                    ProcessExited?.Invoke(this, EventArgs.Empty);
+                    ProcessStopped?.Invoke(this, EventArgs.Empty);
                 };
                 _process.ErrorDataReceived += (sender, e) =>
                 {
@@ -114,8 +110,8 @@ namespace NodePass
 
         public async Task Stop()
         {
-            // Does nothing if the process was never started or has already exited, and in that
-            // case ProcessStopped is not raised.
+            // Does nothing if the process was never started or has already exited. ProcessStopped
+            // is raised by the Exited handler once the killed process has exited.
             if (_process != null && !_process.HasExited)
             {
                 try
@@ -125,12 +121,9 @@ namespace NodePass
                 }
                 finally
                 {
-                    // The finally block runs even if Kill throws, so the handle is released and
-                    // ProcessStopped still fires.
+                    // The finally block runs even if Kill throws, so the handle is released.
                     _process?.Dispose();
                     _process = null;
-
-                    ProcessStopped?.Invoke(this, EventArgs.Empty);
                 }
             }
         }
