@@ -28,6 +28,17 @@ public class ProcessManagerTests
         }
 
         public bool Logged(string marker) => Output.Any(line => line.Contains(marker));
+
+        /// <summary>
+        /// Waits for ProcessStopped, then gives a second one time to arrive before counting.
+        /// </summary>
+        public void AssertStoppedOnce()
+        {
+            Assert.True(SpinWait.SpinUntil(() => Stopped > 0, Timeout));
+            Thread.Sleep(300);
+            Assert.Equal(1, Stopped);
+            Assert.False(Manager.IsRunning);
+        }
     }
 
     private static int FreePort()
@@ -52,10 +63,7 @@ public class ProcessManagerTests
 
         await core.Manager.Stop();
 
-        Assert.True(SpinWait.SpinUntil(() => core.Stopped > 0, Timeout));
-        Thread.Sleep(300);
-        Assert.Equal(1, core.Stopped);
-        Assert.False(core.Manager.IsRunning);
+        core.AssertStoppedOnce();
     }
 
     [Fact]
@@ -80,10 +88,7 @@ public class ProcessManagerTests
             var core = new Core(((IPEndPoint)held.LocalEndpoint).Port);
             core.Manager.Start();
 
-            Assert.True(SpinWait.SpinUntil(() => core.Stopped > 0, Timeout));
-            Thread.Sleep(300);
-            Assert.Equal(1, core.Stopped);
-            Assert.False(core.Manager.IsRunning);
+            core.AssertStoppedOnce();
         }
         finally
         {

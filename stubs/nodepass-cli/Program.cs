@@ -36,7 +36,7 @@ try
         listener.AcceptTcpClient().Dispose();
     }
 }
-catch (Exception ex) when (ex is ArgumentException or UriFormatException or FormatException or SocketException)
+catch (Exception ex) when (ex is ArgumentException or FormatException or SocketException)
 {
     Log("ERROR", ex.Message);
     return 1;
