@@ -102,6 +102,11 @@ public sealed partial class MainWindow : Window
     private void StartButton_Click(object sender, RoutedEventArgs e)
     {
         ClearOutput();
+        // A new run logs its own address and key, so the previous link and QR code are dropped.
+        Address = null;
+        Key = null;
+        MasterLink = null;
+        QRCodeImage.Source = null;
 
         // Quotes are stripped because the whole master URL is passed as one quoted argument, and a
         // stray quote would split it.
@@ -110,8 +115,9 @@ public sealed partial class MainWindow : Window
         _processManager.ProcessStarted += OnProcessStarted;
         _processManager.ProcessStopped += OnProcessStopped;
         _processManager.OutputReceived += OnOutputReceived;
-        // Subscribed again on every Start click, so after several starts the close handler runs
-        // once per subscription.
+        // Removed before it is added, so the close handler stays subscribed once however often
+        // Start is clicked.
+        Closed -= OnWindowClosed;
         Closed += OnWindowClosed;
 
         try
