@@ -96,6 +96,10 @@ public sealed partial class MainWindow : Window
                     QRCodeImage.Source = bitmapImage;
                 }
             }
+            else
+            {
+                QRCodeImage.Source = null;
+            }
         }
     }
 
@@ -106,7 +110,6 @@ public sealed partial class MainWindow : Window
         Address = null;
         Key = null;
         MasterLink = null;
-        QRCodeImage.Source = null;
 
         // Quotes are stripped because the whole master URL is passed as one quoted argument, and a
         // stray quote would split it.
