@@ -27,9 +27,7 @@ namespace NodePass
 
         public ProcessManager(string executableName, string? arguments = "")
         {
-            string baseDirectory = AppContext.BaseDirectory;
-
-            _executablePath = Path.Combine(baseDirectory, executableName);
+            _executablePath = Path.Combine(AppContext.BaseDirectory, executableName);
             _arguments = arguments ?? string.Empty;
         }
 
