@@ -75,12 +75,12 @@ public sealed partial class MainWindow : Window
                 // ECC level Q with 5 pixels per module; the resulting PNG bytes are copied into a
                 // WinRT stream because BitmapImage reads from a random-access stream, not a byte
                 // array.
-                var src = PngByteQRCodeHelper.GetQRCode(value, QRCodeGenerator.ECCLevel.Q, 5, true);
+                var qrCodePng = PngByteQRCodeHelper.GetQRCode(value, QRCodeGenerator.ECCLevel.Q, 5, true);
                 using(var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream())
                 {
                     using (Windows.Storage.Streams.DataWriter writer = new(stream))
                     {
-                        writer.WriteBytes(src);
+                        writer.WriteBytes(qrCodePng);
                         // Blocks the UI thread until the bytes are stored; the stream must be
                         // filled before it is rewound and handed to the image.
                         writer.StoreAsync().AsTask().Wait();
